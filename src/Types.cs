@@ -1,0 +1,18 @@
+namespace CyveDex.Controls
+{
+    public enum CursorEndStyles
+    {
+        None,
+        Line,
+        Triangle,
+        Diamond
+    };
+
+    public enum TraceRangeSources
+    {
+        Self,
+        Source,
+        LeftScale,
+        RightScale
+    }
+}

@@ -997,9 +997,9 @@ namespace CyveDex.Controls
 						if ( p < Segment.Right )
 						{
 							if (baselinePosition == 0.0)
-								g.DrawLine ( gridPen, p, zeroPosn+8, p, zeroPosn );					
+								g.DrawLine ( nongridPen, p, zeroPosn+8, p, zeroPosn );					
 							else
-								g.DrawLine ( gridPen, p, zeroPosn+4, p, zeroPosn-4 );									
+								g.DrawLine ( nongridPen, p, zeroPosn+4, p, zeroPosn-4 );									
 						}
 						timeOffset -= gridMarkInterval;		// Next grid tick back
 						p = scrollRect.Right - (int)((previousUpdateTime-timeOffset)/timePerPixel);

@@ -15,4 +15,22 @@ namespace CyveDex.Controls
         LeftScale,
         RightScale
     }
+
+    public enum BorderStyles
+    {
+        None,
+        Raised,
+        Sunken
+    }
+
+    public enum ScaleMarkPositions
+    {
+        Start,
+        End
+    }
+
+    public enum ScaleOrientations
+    {
+        Left
+    }
 }

@@ -36,7 +36,14 @@ namespace CyveDex.Controls
 		[DefaultValue (true)]
 		public bool Visible
 		{
-			set {	if (visible != value)	{	visible = value;	OnPropertyChanged ("Visible");	}	}
+			set 
+			{
+				if (visible != value)
+				{
+					visible = value;
+					OnPropertyChanged ("Visible");
+				}
+			}
 			get {	return visible;	}
 		}
 
@@ -45,7 +52,14 @@ namespace CyveDex.Controls
 		[DefaultValue (typeof (Color), "Black")]
 		public Color Color
 		{
-			set {	if (color != value)	{	color = value;	OnPropertyChanged ("Color");	}	}
+			set 
+			{
+				if (color != value)
+				{
+					color = value;
+					OnPropertyChanged ("Color");
+				}
+			}
 			get {	return color;	}
 		}
 
@@ -54,7 +68,14 @@ namespace CyveDex.Controls
 		[DefaultValue (CursorEndStyles.Triangle)]
 		public CursorEndStyles EndStyle
 		{
-			set {	if (endStyle != value)	{	endStyle = value;	OnPropertyChanged ("EndStyle");	}	}
+			set 
+			{
+				if (endStyle != value)
+				{
+					endStyle = value;
+					OnPropertyChanged ("EndStyle");
+				}
+			}
 			get {	return endStyle;	}
 		}
 
@@ -63,7 +84,14 @@ namespace CyveDex.Controls
 		[DefaultValue (0.0)]
 		public double Position
 		{
-			set {	if (position != value)	{	position = value;	OnPropertyChanged ("Position");	}	}
+			set 
+			{
+				if (position != value)
+				{
+					position = value;
+					OnPropertyChanged ("Position");
+				}
+			}
 			get {	return position;	}
 		}
 

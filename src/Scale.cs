@@ -51,7 +51,14 @@ namespace CyveDex.Controls
 		[DefaultValue (true)]
 		public bool Enabled
 		{
-			set {	if (enabled != value)	{	enabled = value;	OnPropertyChanged ("Enabled");	}	}
+			set 
+			{
+				if (enabled != value)
+				{
+					enabled = value;
+					OnPropertyChanged ("Enabled");
+				}
+			}
 			get {	return enabled;	}
 		}
 
@@ -60,7 +67,14 @@ namespace CyveDex.Controls
 		[DefaultValue (typeof (Color), "Black")]
 		public Color Color
 		{
-			set {	if (color != value)	{	color = value;	OnPropertyChanged ("Color");	}	}
+			set 
+			{
+				if (color != value)
+				{
+					color = value;
+					OnPropertyChanged ("Color");
+				}
+			}
 			get {	return color;	}
 		}
 
@@ -69,7 +83,14 @@ namespace CyveDex.Controls
 		[DefaultValue (0.0)]
 		public double Minimum
 		{
-			set {	if (minimum != value)	{	minimum = value;	OnPropertyChanged ("Minimum");	}	}
+			set 
+			{
+				if (minimum != value)
+				{
+					minimum = value;
+					OnPropertyChanged ("Minimum");
+				}
+			}
 			get {	return minimum;	}
 		}
 
@@ -78,7 +99,14 @@ namespace CyveDex.Controls
 		[DefaultValue (100.0)]
 		public double Maximum
 		{
-			set {	if (maximum != value)	{	maximum = value;	OnPropertyChanged ("Maximum");	}	}
+			set 
+			{
+				if (maximum != value)
+				{
+					maximum = value;
+					OnPropertyChanged ("Maximum");
+				}
+			}
 			get {	return maximum;	}
 		}
 
@@ -87,7 +115,14 @@ namespace CyveDex.Controls
 		[DefaultValue (0.0)]
 		public double MajorMarksStart
 		{
-			set {	if (majorMarksStart != value)	{	majorMarksStart = value;	OnPropertyChanged ("MajorMarksStart");	}	}
+			set 
+			{
+				if (majorMarksStart != value)
+				{
+					majorMarksStart = value;
+					OnPropertyChanged ("MajorMarksStart");
+				}
+			}
 			get {	return majorMarksStart;	}
 		}
 
@@ -96,7 +131,14 @@ namespace CyveDex.Controls
 		[DefaultValue (20.0)]
 		public double MajorMarksRepeat
 		{
-			set {	if (majorMarksRepeat != value)	{	majorMarksRepeat = value;	OnPropertyChanged ("MajorMarksRepeat");	}	}
+			set 
+			{
+				if (majorMarksRepeat != value)
+				{
+					majorMarksRepeat = value;
+					OnPropertyChanged ("MajorMarksRepeat");
+				}
+			}
 			get {	return majorMarksRepeat;	}
 		}
 
@@ -105,7 +147,14 @@ namespace CyveDex.Controls
 		[DefaultValue (2)]
 		public int MinorMarksDivisions
 		{
-			set {	if (minorMarksDivisions != value)	{	minorMarksDivisions = value;	OnPropertyChanged ("MinorMarksDivisions");	}	}
+			set 
+			{
+				if (minorMarksDivisions != value)
+				{
+					minorMarksDivisions = value;
+					OnPropertyChanged ("MinorMarksDivisions");
+				}
+			}
 			get {	return minorMarksDivisions;	}
 		}
 

@@ -47,7 +47,14 @@ namespace CyveDex.Controls
 		[DefaultValue (typeof (Color), "Red")]
 		public Color Color
 		{
-			set {	if (color != value)	{	color = value;	OnPropertyChanged ("Color");	}	}
+			set 
+			{
+				if (color != value)
+				{
+					color = value;
+					OnPropertyChanged ("Color");
+				}
+			}
 			get {	return color;	}
 		}
 
@@ -56,7 +63,14 @@ namespace CyveDex.Controls
 		[DefaultValue (0.0)]
 		public double Minimum
 		{
-			set {	if (minimum != value)	{	minimum = value;	OnPropertyChanged ("Minimum");	}	}
+			set 
+			{
+				if (minimum != value)
+				{
+					minimum = value;
+					OnPropertyChanged ("Minimum");
+				}
+			}
 			get {	return minimum;	}
 		}
 
@@ -65,7 +79,14 @@ namespace CyveDex.Controls
 		[DefaultValue (100.0)]
 		public double Maximum
 		{
-			set {	if (maximum != value)	{	maximum = value;	OnPropertyChanged ("Maximum");	}	}
+			set 
+			{
+				if (maximum != value)
+				{
+					maximum = value;
+					OnPropertyChanged ("Maximum");
+				}
+			}
 			get {	return maximum;	}
 		}
 
@@ -74,7 +95,14 @@ namespace CyveDex.Controls
 		[DefaultValue (TraceRangeSources.LeftScale)]
 		public TraceRangeSources RangeSource
 		{
-			set {	if (rangeSource != value)	{	rangeSource = value;	OnPropertyChanged ("RangeSource");	}	}
+			set 
+			{
+				if (rangeSource != value)
+				{
+					rangeSource = value;
+					OnPropertyChanged ("RangeSource");
+				}
+			}
 			get {	return rangeSource;	}
 		}
 
@@ -83,7 +111,14 @@ namespace CyveDex.Controls
 		[DefaultValue (0.0)]
 		public double DefaultValue
 		{
-			set {	if (defaultValue != value)	{	defaultValue = value;	OnPropertyChanged ("DefaultValue");	}	}
+			set 
+			{
+				if (defaultValue != value)
+				{
+					defaultValue = value;
+					OnPropertyChanged ("DefaultValue");
+				}
+			}
 			get {	return defaultValue;	}
 		}
 
@@ -92,7 +127,14 @@ namespace CyveDex.Controls
 		[DefaultValue (false)]
 		public bool AutoReturn
 		{
-			set {	if (autoReturn != value)	{	autoReturn = value;	OnPropertyChanged ("AutoReturn");	}	}
+			set 
+			{
+				if (autoReturn != value)
+				{
+					autoReturn = value;
+					OnPropertyChanged ("AutoReturn");
+				}
+			}
 			get {	return autoReturn;	}
 		}
 
@@ -118,7 +160,14 @@ namespace CyveDex.Controls
 		[DefaultValue (null)]
 		public IChannel SourceChannel
 		{
-			set {	if (sourceChannel != value)	{	sourceChannel = value;	OnPropertyChanged ("SourceChannel");	}	}
+			set 
+			{
+				if (sourceChannel != value)
+				{
+					sourceChannel = value;
+					OnPropertyChanged ("SourceChannel");
+				}
+			}
 			get {	return sourceChannel;	}
 		}
 

@@ -7,7 +7,6 @@ namespace CyveDex.Controls
 	/// <summary>
 	/// A value scale with major and minor marks, drawn beside a control's paper.
 	/// </summary>
-	[TypeConverter (typeof (ExpandableObjectConverter))]
 	public class Scale
 	{
 		private	const double	VERY_SMALL_DOUBLE	= 0.0000000001;

@@ -270,10 +270,10 @@ namespace CyveDex.Controls.Tests
 			WaitFor (Color.Red, Band (grid[1] + 1));
 			trace.Value = new CyveDex.Values.Double (20);
 			Bitmap b = WaitFor (Color.Red, Band (grid[4] + 1));
-			Rectangle older = Extent (b, Color.Red, Band (grid[1] + 1));
-			Rectangle newer = Extent (b, Color.Red, Band (grid[4] + 1));
-			Assert.True (older.Width > 2 && newer.Width > 2);
-			Assert.True (older.Right < newer.Right);
+			Rectangle newest = new Rectangle (Extent (b, Color.SteelBlue, Band (grid[0])).Right - 5, 0, 5, 300);	// paper's right edge
+			Assert.InRange (Count (b, Color.Red, Band (grid[1] + 1)), 3, 400);		// 80 has scrolled left
+			Assert.Equal (0, Count (b, Color.Red, Rectangle.Intersect (newest, Band (grid[1] + 1))));
+			Assert.InRange (Count (b, Color.Red, Rectangle.Intersect (newest, Band (grid[4] + 1))), 3, 15);
 		}
 
 		[Fact]

@@ -8,7 +8,7 @@ namespace CyveDex.Controls
 	/// <summary>
 	/// A vertical line on a Trend showing the traces' values where it stands; the user drags it with the mouse.
 	/// </summary>
-	public class Cursor
+	public class Cursor : Part
 	{
 		private bool			visible;
 		private Color			color;
@@ -19,9 +19,6 @@ namespace CyveDex.Controls
 		internal int			column;
 		internal Rectangle		grabRect;
 		internal Rectangle		textRect;
-
-		public event PropertyChangedEventHandler	PropertyChanged;
-		public event ObjectSearchEventHandler		ObjectSearch;
 
 		public Cursor()
 		{
@@ -94,27 +91,18 @@ namespace CyveDex.Controls
 			}
 			get {	return position;	}
 		}
-
-		private void OnPropertyChanged ( string name )
-		{
-			if (PropertyChanged != null)
-				PropertyChanged (this, new PropertyChangedEventArgs (name));
-		}
 	}
 
 	/// <summary>
 	/// The cursors of a Trend: works out where they stand, draws them and finds the one under the mouse.
 	/// </summary>
-	public class CursorCollection : CollectionBase
+	public class CursorCollection : PartCollection
 	{
 		private const int	MARKER_SIZE	= 5;
 		private const int	TEXT_HEIGHT	= 13;
 
 		private static Font	font = new Font (FontFamily.GenericSansSerif, 7.0f);
 		private Rectangle	scrollRect;
-
-		public event PropertyChangedEventHandler	PropertyChanged;
-		public event ObjectSearchEventHandler		ObjectSearch;
 
 		public Cursor this [int index]
 		{
@@ -266,27 +254,14 @@ namespace CyveDex.Controls
 
 		protected override void OnInsertComplete ( int index, object value )
 		{
-			((Cursor) value).PropertyChanged += new PropertyChangedEventHandler (OnItemPropertyChanged);
-			((Cursor) value).ObjectSearch += new ObjectSearchEventHandler (OnItemObjectSearch);
+			base.OnInsertComplete (index, value);
 			OnItemPropertyChanged (value, new PropertyChangedEventArgs ("Count"));	// Layout depends on the cursors
 		}
 
 		protected override void OnRemoveComplete ( int index, object value )
 		{
-			((Cursor) value).PropertyChanged -= new PropertyChangedEventHandler (OnItemPropertyChanged);
-			((Cursor) value).ObjectSearch -= new ObjectSearchEventHandler (OnItemObjectSearch);
+			base.OnRemoveComplete (index, value);
 			OnItemPropertyChanged (value, new PropertyChangedEventArgs ("Count"));
-		}
-
-		private void OnItemPropertyChanged ( object sender, PropertyChangedEventArgs e )
-		{
-			if (PropertyChanged != null)
-				PropertyChanged (sender, e);
-		}
-
-		private object OnItemObjectSearch ( object sender, string name )
-		{
-			return (ObjectSearch != null) ? ObjectSearch (sender, name) : null;
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace CyveDex.Controls
 	/// <summary>
 	/// A value scale with major and minor marks, drawn beside a control's paper.
 	/// </summary>
-	public class Scale
+	public class Scale : Part
 	{
 		private	const double	VERY_SMALL_DOUBLE	= 0.0000000001;
 		private const int		MAJOR_MARK_LENGTH	= 6;
@@ -23,9 +23,6 @@ namespace CyveDex.Controls
 		private double				majorMarksStart;
 		private double				majorMarksRepeat;
 		private int					minorMarksDivisions;
-
-		public event PropertyChangedEventHandler	PropertyChanged;
-		public event ObjectSearchEventHandler		ObjectSearch;
 
 		public Scale ( int decimalPlaces ) : this (decimalPlaces, ScaleMarkPositions.Start, ScaleMarkPositions.Start)
 		{
@@ -209,12 +206,6 @@ namespace CyveDex.Controls
 		/// <summary>A scale has nothing to connect</summary>
 		public void Disconnect ()
 		{
-		}
-
-		private void OnPropertyChanged ( string name )
-		{
-			if (PropertyChanged != null)
-				PropertyChanged (this, new PropertyChangedEventArgs (name));
 		}
 	}
 }

@@ -10,7 +10,7 @@ namespace CyveDex.Controls
 	/// <summary>
 	/// A line on a Trend: its value, optionally taken from and written to a source channel, recorded each pixel-time.
 	/// </summary>
-	public class Trace
+	public class Trace : Part
 	{
 		private Color					color;
 		private double					minimum;
@@ -25,9 +25,6 @@ namespace CyveDex.Controls
 		// Plot buffers: y pixel and value of each recorded point
 		internal int[]		points;
 		internal double[]	values;
-
-		public event PropertyChangedEventHandler	PropertyChanged;
-		public event ObjectSearchEventHandler		ObjectSearch;
 
 		public Trace()
 		{
@@ -275,22 +272,13 @@ namespace CyveDex.Controls
 			g.DrawLines (pen, line);
 			pen.Dispose ();
 		}
-
-		private void OnPropertyChanged ( string name )
-		{
-			if (PropertyChanged != null)
-				PropertyChanged (this, new PropertyChangedEventArgs (name));
-		}
 	}
 
 	/// <summary>
 	/// The traces of a Trend; passes its traces' events on.
 	/// </summary>
-	public class TraceCollection : CollectionBase
+	public class TraceCollection : PartCollection
 	{
-		public event PropertyChangedEventHandler	PropertyChanged;
-		public event ObjectSearchEventHandler		ObjectSearch;
-
 		/// <summary>Creates the collection, holding one default trace if withDefault</summary>
 		public TraceCollection ( bool withDefault )
 		{
@@ -351,29 +339,6 @@ namespace CyveDex.Controls
 		{
 			foreach (Trace trace in List)
 				trace.Disconnect ();
-		}
-
-		protected override void OnInsertComplete ( int index, object value )
-		{
-			((Trace) value).PropertyChanged += new PropertyChangedEventHandler (OnItemPropertyChanged);
-			((Trace) value).ObjectSearch += new ObjectSearchEventHandler (OnItemObjectSearch);
-		}
-
-		protected override void OnRemoveComplete ( int index, object value )
-		{
-			((Trace) value).PropertyChanged -= new PropertyChangedEventHandler (OnItemPropertyChanged);
-			((Trace) value).ObjectSearch -= new ObjectSearchEventHandler (OnItemObjectSearch);
-		}
-
-		private void OnItemPropertyChanged ( object sender, PropertyChangedEventArgs e )
-		{
-			if (PropertyChanged != null)
-				PropertyChanged (sender, e);
-		}
-
-		private object OnItemObjectSearch ( object sender, string name )
-		{
-			return (ObjectSearch != null) ? ObjectSearch (sender, name) : null;
 		}
 	}
 }

@@ -129,6 +129,8 @@ namespace CyveDex.Controls
 		{
 			set 
 			{
+				if (value <= 0)
+					throw new ArgumentOutOfRangeException ("MajorMarksRepeat");
 				if (majorMarksRepeat != value)
 				{
 					majorMarksRepeat = value;
@@ -145,6 +147,8 @@ namespace CyveDex.Controls
 		{
 			set 
 			{
+				if (value <= 0)
+					throw new ArgumentOutOfRangeException ("MinorMarksDivisions");
 				if (minorMarksDivisions != value)
 				{
 					minorMarksDivisions = value;

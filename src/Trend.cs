@@ -219,7 +219,7 @@ namespace CyveDex.Controls
 			rightScaleWidth = 0;
 			redrawNeeded = true;
 
-			previousUpdateTime = Environment.TickCount;
+			previousUpdateTime = Stopwatch.GetTimestamp () / (Stopwatch.Frequency / 1000);
 			valueIndex = 0;
 			scrollAmount = 0;
 
@@ -264,6 +264,7 @@ namespace CyveDex.Controls
 			}
 			if( disposing )
 			{
+				update_pool.UpdateEvent -= new EventPool.UpdateEventHandler ( OnUpdate );
 				if(components != null)
 				{
 					components.Dispose();
@@ -477,7 +478,7 @@ namespace CyveDex.Controls
 					{	// Ensure value index set up to point as next value to be stored
 						valueIndex = ( valueIndex+2 ) % MAX_DATA_VALUES;					
 						scrollAmount += 2;
-						previousUpdateTime = Environment.TickCount;
+						previousUpdateTime = Stopwatch.GetTimestamp () / (Stopwatch.Frequency / 1000);
 					}
 					AddToQueue ( false );
 					OnPropertyChanged ( "Freeze" );
@@ -1061,7 +1062,7 @@ namespace CyveDex.Controls
 				long	currentTime;
 				bool	addToQueue;
 		
-				currentTime = Environment.TickCount;
+				currentTime = Stopwatch.GetTimestamp () / (Stopwatch.Frequency / 1000);
 
 				if (freeze)		// Don't trend if frozen
 					return;	

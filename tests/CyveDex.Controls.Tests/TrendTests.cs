@@ -22,8 +22,9 @@ namespace CyveDex.Controls.Tests
 			set {	this.value = value;	if (ValueChanged != null) ValueChanged (this, EventArgs.Empty);	}
 			get {	return value;	}
 		}
+		public int Reads;		// How often the range has been read
 		public string ToolTip	{	get {	return "Test channel";	}	}
-		public double Minimum	{	get {	return -50;	}	}
+		public double Minimum	{	get {	Reads++;	return -50;	}	}
 		public double Maximum	{	get {	return 50;	}	}
 	}
 
@@ -180,6 +181,16 @@ namespace CyveDex.Controls.Tests
 			LicenseManager.Validate (typeof (Trend));
 		}
 
+		private void ZeroMajorMarksRepeat ()
+		{
+			trend.LeftScale.MajorMarksRepeat = 0;
+		}
+
+		private void NegativeMinorMarksDivisions ()
+		{
+			trend.LeftScale.MinorMarksDivisions = -1;
+		}
+
 		[Fact]
 		public void ShownTrendPaintsAndScrolls ()
 		{
@@ -232,6 +243,9 @@ namespace CyveDex.Controls.Tests
 		[Fact]
 		public void FreezeStopsScrollingAndUnfreezeGoesOn ()
 		{
+			TestChannel channel = new TestChannel ();
+			trend.Traces[0].RangeSource = TraceRangeSources.Source;
+			trend.Traces[0].SourceChannel = channel;
 			Show ();
 			trend.Freeze = true;
 			Bitmap frozen = Snapshot ();
@@ -239,6 +253,21 @@ namespace CyveDex.Controls.Tests
 			Assert.True (Same (frozen, Snapshot (), display));
 			trend.Freeze = false;
 			Assert.False (Same (frozen, Changed (frozen, display), display));
+
+			// Once its form is closed, the trend is updated no more; another goes on
+			Trend other = new Trend ();
+			TestChannel otherChannel = new TestChannel ();
+			other.Traces[0].RangeSource = TraceRangeSources.Source;
+			other.Traces[0].SourceChannel = otherChannel;
+			form.Close ();
+			int start = otherChannel.Reads;
+			for (int i=0; i<500 && otherChannel.Reads == start; i++)
+				Thread.Sleep (10);
+			int reads = channel.Reads;
+			for (int i=0; i<500 && otherChannel.Reads < start + 3; i++)
+				Thread.Sleep (10);
+			Assert.Equal (reads, channel.Reads);
+			other.Dispose ();
 		}
 
 		[Fact]
@@ -259,6 +288,10 @@ namespace CyveDex.Controls.Tests
 			Bitmap b = Changed (Snapshot (), display);
 			Assert.Equal (5, GridRows (b).Length);
 			Assert.True (Extent (b, Color.SteelBlue, Band (grid[0])).Left < left - 20);
+
+			// Marks that never step up would hang the drawing
+			Assert.Throws<ArgumentOutOfRangeException> (new Action (ZeroMajorMarksRepeat));
+			Assert.Throws<ArgumentOutOfRangeException> (new Action (NegativeMinorMarksDivisions));
 		}
 
 		[Fact]

@@ -219,7 +219,7 @@ namespace CyveDex.Controls
 			rightScaleWidth = 0;
 			redrawNeeded = true;
 
-			previousUpdateTime = Stopwatch.GetTimestamp () / (Stopwatch.Frequency / 1000);
+			previousUpdateTime = Milliseconds ();
 			valueIndex = 0;
 			scrollAmount = 0;
 
@@ -478,7 +478,7 @@ namespace CyveDex.Controls
 					{	// Ensure value index set up to point as next value to be stored
 						valueIndex = ( valueIndex+2 ) % MAX_DATA_VALUES;					
 						scrollAmount += 2;
-						previousUpdateTime = Stopwatch.GetTimestamp () / (Stopwatch.Frequency / 1000);
+						previousUpdateTime = Milliseconds ();
 					}
 					AddToQueue ( false );
 					OnPropertyChanged ( "Freeze" );
@@ -1054,6 +1054,12 @@ namespace CyveDex.Controls
 			}
 		}
 
+		/// <summary>Milliseconds on a clock that never wraps; the frequency is divided first so the count cannot overflow</summary>
+		private static long Milliseconds ()
+		{
+			return Stopwatch.GetTimestamp () / (Stopwatch.Frequency / 1000);
+		}
+
 		/// <summary>Timed 'background' updates to trend channels</summary>
 		private void OnUpdate ()
 		{
@@ -1062,7 +1068,7 @@ namespace CyveDex.Controls
 				long	currentTime;
 				bool	addToQueue;
 		
-				currentTime = Stopwatch.GetTimestamp () / (Stopwatch.Frequency / 1000);
+				currentTime = Milliseconds ();
 
 				if (freeze)		// Don't trend if frozen
 					return;	

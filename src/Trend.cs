@@ -229,7 +229,7 @@ namespace CyveDex.Controls
 
 			time = new long [MAX_DATA_VALUES];
 			for (int i=0; i<MAX_DATA_VALUES; i++)
-				time.SetValue (previousUpdateTime, i);
+				time[i] = previousUpdateTime;
 
 			leftScale = new Scale (1);
 			rightScale = new Scale (0, ScaleMarkPositions.End, ScaleMarkPositions.End);

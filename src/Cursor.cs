@@ -99,7 +99,7 @@ namespace CyveDex.Controls
 	public class CursorCollection : PartCollection
 	{
 		private const int	MARKER_SIZE	= 5;
-		private const int	TEXT_HEIGHT	= 13;
+		internal const int	TEXT_HEIGHT	= 13;
 
 		private static Font	font = new Font (FontFamily.GenericSansSerif, 7.0f);
 		private Rectangle	scrollRect;

@@ -777,7 +777,7 @@ namespace CyveDex.Controls
 
 			fontHeightHalf = System.Math.Abs((int)(this.Font.GetHeight() / 2));
 			if (cursors.CursorVisible ())		// May need some space for cursor text
-				unitTextHeight = 13;		// cursor text is in its own font
+				unitTextHeight = CursorCollection.TEXT_HEIGHT;		// cursor text is in its own font
 			if (gridMarksEnabled)				// Leave some space for gridmarks
 				gridMarkHeight = GRID_MARK_WIDTH;
 

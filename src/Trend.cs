@@ -986,9 +986,9 @@ namespace CyveDex.Controls
 				// Grid Marks
 				if ( gridMarksEnabled )
 				{
-					Pen		nongridPen;
+					Pen		gridMarkPen;
 
-					nongridPen = new Pen ( gridMarkColor, 1 );
+					gridMarkPen = new Pen ( gridMarkColor, 1 );
 					timeOffset = Math.Floor ((double)(t / gridMarkInterval));
 					timeOffset *= gridMarkInterval;
 
@@ -998,14 +998,14 @@ namespace CyveDex.Controls
 						if ( p < Segment.Right )
 						{
 							if (baselinePosition == 0.0)
-								g.DrawLine ( nongridPen, p, zeroPosn+8, p, zeroPosn );					
+								g.DrawLine ( gridMarkPen, p, zeroPosn+8, p, zeroPosn );					
 							else
-								g.DrawLine ( nongridPen, p, zeroPosn+4, p, zeroPosn-4 );									
+								g.DrawLine ( gridMarkPen, p, zeroPosn+4, p, zeroPosn-4 );									
 						}
 						timeOffset -= gridMarkInterval;		// Next grid tick back
 						p = scrollRect.Right - (int)((previousUpdateTime-timeOffset)/timePerPixel);
 					}
-					nongridPen.Dispose ();
+					gridMarkPen.Dispose ();
 				}
 
 				gridPen.Dispose ();

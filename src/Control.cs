@@ -122,12 +122,12 @@ namespace CyveDex.Controls
 			if (borderStyle == BorderStyles.None)
 				return;
 
-			Rectangle o = ClientRectangle;
-			Rectangle i = displayRect;
-			Point[] topLeft = { new Point (o.Left, o.Bottom), o.Location, new Point (o.Right, o.Top),
-								  new Point (i.Right, i.Top), i.Location, new Point (i.Left, i.Bottom) };
-			Point[] bottomRight = { new Point (o.Left, o.Bottom), new Point (o.Right, o.Bottom), new Point (o.Right, o.Top),
-									  new Point (i.Right, i.Top), new Point (i.Right, i.Bottom), new Point (i.Left, i.Bottom) };
+			Rectangle outer = ClientRectangle;
+			Rectangle inner = displayRect;
+			Point[] topLeft = { new Point (outer.Left, outer.Bottom), outer.Location, new Point (outer.Right, outer.Top),
+								  new Point (inner.Right, inner.Top), inner.Location, new Point (inner.Left, inner.Bottom) };
+			Point[] bottomRight = { new Point (outer.Left, outer.Bottom), new Point (outer.Right, outer.Bottom), new Point (outer.Right, outer.Top),
+									  new Point (inner.Right, inner.Top), new Point (inner.Right, inner.Bottom), new Point (inner.Left, inner.Bottom) };
 			Brush light = new SolidBrush (ControlPaint.Light (BackColor));
 			Brush dark = new SolidBrush (ControlPaint.Dark (BackColor));
 			g.FillPolygon (borderStyle == BorderStyles.Raised ? light : dark, topLeft);

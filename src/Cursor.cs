@@ -227,17 +227,16 @@ namespace CyveDex.Controls
 		private void DrawMarker ( Graphics g, Cursor cursor, Pen pen, Brush brush, int y, int direction )
 		{
 			int x = cursor.column;
-			int m = MARKER_SIZE;
 			switch (cursor.EndStyle)
 			{
 				case CursorEndStyles.Line:
-					g.DrawLine (pen, x-m, y, x+m, y);
+					g.DrawLine (pen, x-MARKER_SIZE, y, x+MARKER_SIZE, y);
 					break;
 				case CursorEndStyles.Triangle:
-					g.FillPolygon (brush, new Point[] { new Point (x-m, y-direction*m), new Point (x+m, y-direction*m), new Point (x, y) });
+					g.FillPolygon (brush, new Point[] { new Point (x-MARKER_SIZE, y-direction*MARKER_SIZE), new Point (x+MARKER_SIZE, y-direction*MARKER_SIZE), new Point (x, y) });
 					break;
 				case CursorEndStyles.Diamond:
-					g.FillPolygon (brush, new Point[] { new Point (x, y-m), new Point (x+m, y), new Point (x, y+m), new Point (x-m, y) });
+					g.FillPolygon (brush, new Point[] { new Point (x, y-MARKER_SIZE), new Point (x+MARKER_SIZE, y), new Point (x, y+MARKER_SIZE), new Point (x-MARKER_SIZE, y) });
 					break;
 			}
 		}
